@@ -1,0 +1,113 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace UptimeMonitor;
+
+/// <summary>
+/// Zeigt sämtliche geplanten, aktiven und abgeschlossenen Wartungsfenster an.
+/// </summary>
+public partial class MaintenanceHistoryWindow : Window
+{
+    private readonly DatabaseService _db = new();
+
+    public MaintenanceHistoryWindow()
+    {
+        InitializeComponent();
+        LoadMaintenanceWindows();
+    }
+
+    /// <summary>
+    /// Replaces the grid's source with a fresh list, so rows deleted elsewhere disappear on
+    /// refresh; a load error keeps the previous rows.
+    /// </summary>
+    private void LoadMaintenanceWindows()
+    {
+        try
+        {
+            var maintenanceWindows =
+                _db.GetMaintenanceWindows();
+
+            MaintenanceDataGrid.ItemsSource =
+                maintenanceWindows;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                this,
+                "Die Wartungshistorie konnte nicht geladen werden:\n\n" +
+                ex.Message,
+                "Fehler",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
+    }
+
+    private void Refresh_Click(
+        object sender,
+        RoutedEventArgs e)
+    {
+        LoadMaintenanceWindows();
+    }
+
+    private void MaintenanceDataGrid_SelectionChanged(
+        object sender,
+        SelectionChangedEventArgs e)
+    {
+        // Aktuell ist keine zusätzliche Aktion erforderlich.
+    }
+
+    /// <summary>
+    /// Deletes only after explicit confirmation, then reloads so the grid matches the database.
+    /// </summary>
+    private void DeleteSelected_Click(
+        object sender,
+        RoutedEventArgs e)
+    {
+        // The cast gives null when nothing is selected, which triggers the hint below.
+        var selectedWindow =
+            MaintenanceDataGrid.SelectedItem
+            as MaintenanceWindow;
+
+        if (selectedWindow == null)
+        {
+            MessageBox.Show(
+                this,
+                "Bitte wähle zuerst eine Wartung aus.",
+                "Keine Wartung ausgewählt",
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
+
+            return;
+        }
+
+        var result = MessageBox.Show(
+            this,
+            $"Möchtest du die Wartung „{selectedWindow.Title}“ für " +
+            $"„{selectedWindow.SiteName}“ wirklich löschen?",
+            "Wartung löschen",
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question);
+
+        if (result != MessageBoxResult.Yes)
+            return;
+
+        try
+        {
+            _db.DeleteMaintenanceWindow(
+                selectedWindow.Id);
+
+            LoadMaintenanceWindows();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                this,
+                "Die Wartung konnte nicht gelöscht werden:\n\n" +
+                ex.Message,
+                "Fehler",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
+    }
+}
