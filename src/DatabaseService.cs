@@ -1066,7 +1066,7 @@ WHERE Id = $id;";
     /// Totals checks across all URLs. A null fromUtc is bound as NULL, which makes the date filter
     /// always true.
     /// </summary>
-    public (int up, int down) GetOverallUptimeStats(DateTime? fromUtc)
+    public (int UpChecks, int DownChecks) GetOverallUptimeStats(DateTime? fromUtc)
     {
         var sql = @"SELECT 
         COUNT(*) AS TotalChecks,

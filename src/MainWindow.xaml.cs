@@ -955,7 +955,7 @@ namespace UptimeMonitor
 
                 StatsNameText.Text = site.Name;
                 StatsUptimeText.Text = $"{stats.UptimePercent:F2}% Uptime";
-                StatsChecksText.Text = $"{stats.Total} Checks · {stats.UpChecks} UP";
+                StatsChecksText.Text = $"{stats.TotalChecks} Checks · {stats.UpChecks} UP";
 
                 DailyUptimeList.Items.Clear();
 
@@ -967,7 +967,7 @@ namespace UptimeMonitor
                 {
                     foreach (var day in dailyUptime)
                     {
-                        DailyUptimeList.Items.Add($"{day.Day:dd.MM.yyyy}   {day.UptimePercent:F2}%");
+                        DailyUptimeList.Items.Add($"{day.Date:dd.MM.yyyy}   {day.UptimePercent:F2}%");
                     }
                 }
 

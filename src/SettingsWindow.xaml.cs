@@ -226,7 +226,7 @@ public partial class SettingsWindow : Window
             });
 
             MaintenanceStatusText.Text =
-                $"Gelöscht: {result.ChecksDeleted:N0} Checks, {result.IncidentsDeleted:N0} Incidents.\n" +
+                $"Gelöscht: {result.CheckLogsDeleted:N0} Checks, {result.IncidentsDeleted:N0} Incidents.\n" +
                 $"Sicherung: {backupPath}" +
                 (string.IsNullOrEmpty(compactionWarning) ? "" : "\n" + compactionWarning);
             success = true;

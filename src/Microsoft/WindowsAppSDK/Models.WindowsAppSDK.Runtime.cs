@@ -56,7 +56,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common { internal
     /// Runs once when the module loads, before any app code, so the runtime is bound before any
     /// Windows App SDK type is used.
     /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
+    [global::System.Runtime.CompilerServices.ModuleInitializer]
     internal static void InitializeWindowsAppSDK()
     {
         Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS.AutoInitialize.AccessWindowsAppSDK();
@@ -68,7 +68,7 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS { int
     {
         // Must match Release.MajorMinor; the bootstrapper looks for a framework package of this
         // major.minor.
-        System.UInt32 majorMinorVersion = 131077u;
+        global::System.UInt32 majorMinorVersion = 131077u;
         string versionTag = "";
         PackageVersion minVersion = new(Microsoft.WindowsAppSDK.Runtime.Version.UInt64);
         Bootstrap.InitializeOptions options = Options;
@@ -77,7 +77,7 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS { int
         // log appears.
         if (!Bootstrap.TryInitialize(majorMinorVersion, versionTag, minVersion, options, out hr))
         {
-            System.Environment.Exit(hr);
+            global::System.Environment.Exit(hr);
         }
     }
 
