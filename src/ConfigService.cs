@@ -65,8 +65,8 @@ public class ConfigService
 
             foreach (var site in sites)
             {
-                // Only the fields listed here are written; retry, timeout, status code
-                // expectation, page text and SSL settings are not part of the saved copy.
+                // Only the fields listed here are written; runtime state such as the timer, the
+                // in-progress flags and the maintenance fields is not part of the saved copy.
                 persistedSites.Add(new MonitoredSite
                 {
                     Id = site.Id,
@@ -74,6 +74,14 @@ public class ConfigService
                     Url = site.Url,
                     CheckIntervalMinutes = site.CheckIntervalMinutes,
                     IsActive = site.IsActive,
+                    RetryCount = site.RetryCount,
+                    RetryDelaySeconds = site.RetryDelaySeconds,
+                    RequestTimeoutSeconds = site.RequestTimeoutSeconds,
+                    MustContain = site.MustContain,
+                    MustNotContain = site.MustNotContain,
+                    ExpectedStatusCode = site.ExpectedStatusCode,
+                    SslWarningEnabled = site.SslWarningEnabled,
+                    SslWarningDays = site.SslWarningDays,
                     LastChecked = site.LastChecked,
                     IsUp = site.IsUp,
                     ResponseTimeMs = site.ResponseTimeMs,

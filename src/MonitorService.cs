@@ -14,8 +14,8 @@ public class MonitorService
     public event Action? IncidentChanged;
     private readonly DiscordAlertService _discordAlertService = new();
     /// <summary>
-    /// Incident state lives only in memory; after a restart a still-open incident gets no RECOVERY
-    /// and a new DOWN is raised.
+    /// URLs with an open incident; one still open in the database from before a restart counts
+    /// too.
     /// </summary>
     private readonly HashSet<string> _activeIncidentUrls = new();
 
@@ -119,8 +119,10 @@ public class MonitorService
 				}
 
 				// Redirects are followed by HttpClient, so a 3xx expected status can only match if
-				// redirection stops there.
-				if (response.IsSuccessStatusCode)
+				// redirection stops there. A response with the expected status goes through the
+				// content rules too, even outside 2xx.
+				if (response.IsSuccessStatusCode ||
+					lastStatusCode == expectedStatusCode)
 				{
 					var content = await response.Content.ReadAsStringAsync();
 
@@ -303,8 +305,8 @@ public class MonitorService
 
 			using var tcpClient = new TcpClient();
 
-			// Always port 443, even if the URL names another port.
-			await tcpClient.ConnectAsync(host, 443);
+			// The URL's port; Uri gives 443 for https when it names none.
+			await tcpClient.ConnectAsync(host, uri.Port);
 
 			await using var sslStream =
 				new SslStream(
@@ -352,13 +354,6 @@ public class MonitorService
 	AppSettings settings,
 	bool isInMaintenance)
 	{
-		// With alerts off nothing is tracked either, so no incident is stored in the database.
-		if (!settings.EnableDiscordAlerts ||
-			string.IsNullOrWhiteSpace(settings.DiscordWebhookUrl))
-		{
-			return;
-		}
-
 		// Während einer Wartung:
 		// Keine Discord-Alarme senden.
 		//
@@ -368,6 +363,13 @@ public class MonitorService
 		if (isInMaintenance)
 		{
 			return;
+		}
+
+		// Incidents are tracked whatever the Discord setting; DiscordAlertService sends nothing
+		// while alerts are off. An incident left open before a restart is still active.
+		if (_db.GetOpenIncident(url) != null)
+		{
+			_activeIncidentUrls.Add(url);
 		}
 
 		if (!result.IsUp)
@@ -409,7 +411,7 @@ public class MonitorService
 
 				// Letzten geschlossenen Incident suchen
 				var closedIncident =
-					_db.GetRecentIncidents(1)
+					_db.GetRecentIncidents()
 					   .FirstOrDefault(i =>
 							string.Equals(
 								i.SiteUrl,

@@ -47,6 +47,14 @@ public class CheckTests
         timeout.RequestTimeoutSeconds = 1;
         await AssertDown(timeout, null, "Timeout nach 1 Sekunden.");
 
+        using var missingPage = new LocalServer(404, "Nicht gefunden");
+        var expectedMissing = Site(missingPage.Url);
+        expectedMissing.ExpectedStatusCode = 404;
+        expectedMissing.MustContain = "gefunden";
+        var missingResult = await _monitor.CheckSiteWithAlertsAsync(expectedMissing);
+        Assert.True(missingResult.IsUp, missingResult.ErrorMessage);
+        Assert.Equal(404, missingResult.StatusCode);
+
         using var flaky = new LocalServer(n => (n == 1 ? 500 : 200, "ok", 0));
         var retried = Site(flaky.Url);
         retried.RetryCount = 2;
