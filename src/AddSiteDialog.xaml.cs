@@ -89,16 +89,18 @@ public partial class AddSiteDialog : Window
     }
 
     /// <summary>
-    /// The interval box is left empty here, so a new site cannot be confirmed until an interval is
-    /// typed in.
+    /// Interval, retries, delay and timeout of a new site come from the settings' "Prüfung"
+    /// values; the interval in whole minutes, at least 1.
     /// </summary>
     public AddSiteDialog()
     {
         InitializeComponent();
         Title = "Website hinzufügen";
-        RetryCountBox.Text = "2";
-        RetryDelayBox.Text = "30";
-        TimeoutBox.Text = "10";
+        var settings = SettingsService.Load();
+        IntervalTextBox.Text = Math.Max(1, settings.CheckIntervalSeconds / 60).ToString();
+        RetryCountBox.Text = settings.RetryCount.ToString();
+        RetryDelayBox.Text = settings.RetryDelaySeconds.ToString();
+        TimeoutBox.Text = settings.RequestTimeoutSeconds.ToString();
         ExpectedStatusCodeBox.Text = "";
         MustContainBox.Text = "";
         MustNotContainBox.Text = "";

@@ -45,7 +45,10 @@ public partial class App : Application
         _trayService = new TrayService(mainWindow);
         mainWindow.TrayService = _trayService;
 
-        mainWindow.Show();
+        // "Minimiert starten" keeps the window in the tray; its timers run all the same, and the
+        // tray's "Dashboard öffnen" shows it.
+        if (!SettingsService.Load().StartMinimized)
+            mainWindow.Show();
     }
 
     private void AppNotificationManager_NotificationInvoked(

@@ -1042,6 +1042,45 @@ WHERE Id = $id;";
 
         command.ExecuteNonQuery();
     }
+
+    /// <summary>
+    /// Stores a new title, start and end for the window; like CreateMaintenanceWindow it takes
+    /// local times and stores them as UTC text.
+    /// </summary>
+    public void UpdateMaintenanceWindow(
+        int id,
+        string title,
+        DateTime startsAtLocal,
+        DateTime endsAtLocal)
+    {
+        using var connection = new SqliteConnection(_connectionString);
+
+        connection.Open();
+
+        using var command = connection.CreateCommand();
+
+        command.CommandText =
+        @"UPDATE MaintenanceWindows
+SET
+    Title = $title,
+    StartsAt = $startsAt,
+    EndsAt = $endsAt
+WHERE Id = $id;";
+
+        command.Parameters.AddWithValue("$title", title);
+
+        command.Parameters.AddWithValue(
+            "$startsAt",
+            startsAtLocal.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
+
+        command.Parameters.AddWithValue(
+            "$endsAt",
+            endsAtLocal.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
+
+        command.Parameters.AddWithValue("$id", id);
+
+        command.ExecuteNonQuery();
+    }
     
     /// <summary>
     /// Parses stored UTC "O" text, where RoundtripKind keeps the trailing Z as Utc, and converts it

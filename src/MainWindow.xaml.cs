@@ -827,8 +827,9 @@ namespace UptimeMonitor
                     responseTimeMs,
                     statusCode);
 
-                // Während einer Wartung: Ausfall/Statuswechsel-Alerts komplett unterdrücken.
-                bool alertsSuppressed = isInMaintenance;
+                // Während einer Wartung oder bei abgeschalteten Windows-Benachrichtigungen:
+                // Ausfall/Statuswechsel-Alerts komplett unterdrücken.
+                bool alertsSuppressed = isInMaintenance || !SettingsService.Load().EnableWindowsNotifications;
 
                 if (!alertsSuppressed)
                 {

@@ -58,11 +58,9 @@ public partial class MaintenanceHistoryWindow : Window
     }
 
     /// <summary>
-    /// Deletes only after explicit confirmation, then reloads so the grid matches the database.
+    /// Gives the selected window, or shows a hint and gives null when none is selected.
     /// </summary>
-    private void DeleteSelected_Click(
-        object sender,
-        RoutedEventArgs e)
+    private MaintenanceWindow? SelectedWindowOrHint()
     {
         // The cast gives null when nothing is selected, which triggers the hint below.
         var selectedWindow =
@@ -77,9 +75,72 @@ public partial class MaintenanceHistoryWindow : Window
                 "Keine Wartung ausgewählt",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
-
-            return;
         }
+
+        return selectedWindow;
+    }
+
+    /// <summary>
+    /// Opens the dialog's edit mode for the selected window, stores the new title, start and end,
+    /// then reloads so the grid matches the database.
+    /// </summary>
+    private void EditSelected_Click(
+        object sender,
+        RoutedEventArgs e)
+    {
+        var selectedWindow = SelectedWindowOrHint();
+
+        if (selectedWindow == null)
+            return;
+
+        // The dialog shows only the site's name and URL, which the row holds.
+        var site = new MonitoredSite
+        {
+            Name = selectedWindow.SiteName,
+            Url = selectedWindow.SiteUrl
+        };
+
+        var dialog = new MaintenanceWindowDialog(site, selectedWindow)
+        {
+            Owner = this
+        };
+
+        if (dialog.ShowDialog() != true)
+            return;
+
+        try
+        {
+            _db.UpdateMaintenanceWindow(
+                selectedWindow.Id,
+                dialog.TitleText,
+                dialog.StartsAt,
+                dialog.EndsAt);
+
+            LoadMaintenanceWindows();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(
+                this,
+                "Die Wartung konnte nicht gespeichert werden:\n\n" +
+                ex.Message,
+                "Fehler",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// Deletes only after explicit confirmation, then reloads so the grid matches the database.
+    /// </summary>
+    private void DeleteSelected_Click(
+        object sender,
+        RoutedEventArgs e)
+    {
+        var selectedWindow = SelectedWindowOrHint();
+
+        if (selectedWindow == null)
+            return;
 
         var result = MessageBox.Show(
             this,

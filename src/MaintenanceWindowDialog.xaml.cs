@@ -43,8 +43,8 @@ public partial class MaintenanceWindowDialog : Window
         SiteNameText.Text = site.Name;
         SiteUrlText.Text = site.Url;
 
-        // Takes five minutes from now and truncates to the full hour; at 14:57 that gives
-        // 15:00–15:30, but at 14:20 it gives 14:00, which is already past.
+        // Takes five minutes from now and truncates to the full hour, or takes the next full hour
+        // when that is not after now: at 14:57 that gives 15:00–15:30, and at 14:20 also 15:00.
         var start = DateTime.Now.AddMinutes(5);
 
         start = new DateTime(
@@ -54,6 +54,9 @@ public partial class MaintenanceWindowDialog : Window
             start.Hour,
             0,
             0);
+
+        if (start <= DateTime.Now)
+            start = start.AddHours(1);
 
         var end = start.AddMinutes(30);
 

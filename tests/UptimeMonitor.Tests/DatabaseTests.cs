@@ -47,7 +47,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void MaintenanceWindowsAreStoredFoundAndDeleted()
+    public void MaintenanceWindowsAreStoredFoundEditedAndDeleted()
     {
         var url = NewUrl();
         var futureUrl = NewUrl();
@@ -65,6 +65,12 @@ public class DatabaseTests
 
         Assert.Equal(id, _db.GetActiveMaintenanceWindow(url)?.Id);
         Assert.Null(_db.GetActiveMaintenanceWindow(futureUrl));
+
+        // As the Wartungshistorie's edit button stores the dialog's values.
+        _db.UpdateMaintenanceWindow(id, "Update 2", now.AddHours(3), now.AddHours(4));
+        var edited = Assert.Single(_db.GetMaintenanceWindows(url));
+        Assert.Equal(("Update 2", now.AddHours(3), now.AddHours(4)), (edited.Title, edited.StartsAt, edited.EndsAt));
+        Assert.Null(_db.GetActiveMaintenanceWindow(url));
 
         _db.DeleteMaintenanceWindow(id);
 
