@@ -261,6 +261,7 @@ namespace UptimeMonitor
             OverallUptimeText = totalChecks == 0
                 ? "Noch keine Checks"
                 : $"{stats.UpChecks * 100d / totalChecks:F2}% UP";
+            OverallUptimeTextBlock.Text = OverallUptimeText;
 
             OverallStatusSeries.Clear();
 
