@@ -568,6 +568,19 @@ namespace UptimeMonitor
             if (dialog.ShowDialog() != true)
                 return;
 
+            // As in AddSite_Click, no second site may take a URL that is already monitored.
+            if (Sites.Any(other => !ReferenceEquals(other, site)
+                && string.Equals(other.Url, dialog.SiteUrl, StringComparison.OrdinalIgnoreCase)))
+            {
+                MessageBox.Show(
+                    "Diese URL wird bereits überwacht.",
+                    "Website bereits vorhanden",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+
+                return;
+            }
+
             string oldUrl = site.Url;
 
             // The old timer is stopped before the settings change, and a new one is started with
@@ -733,23 +746,29 @@ namespace UptimeMonitor
 
         /// <summary>
         /// Runs on the dispatcher when triggered by a button, but on a thread-pool thread when
-        /// triggered by the site's System.Threading.Timer. Every UI and site-state change after the
-        /// network call therefore goes through Dispatcher.InvokeAsync.
+        /// triggered by the site's System.Threading.Timer. The maintenance refresh and every UI and
+        /// site-state change after the network call therefore go through Dispatcher.InvokeAsync.
         /// </summary>
         private async Task CheckSiteAsync(MonitoredSite site)
         {
             // IsChecking is the only overlap guard: a timer tick that arrives while a check is
-            // still running is dropped, not queued. The test and the set below are not atomic, so
-            // two callers from different threads can both get past it.
-            if (site.IsChecking || !site.IsActive)
-                return;
+            // still running is dropped, not queued. The test and the set run together under the
+            // site's lock, before the refresh, so only one caller gets past it.
+            lock (site)
+            {
+                if (site.IsChecking || !site.IsActive)
+                    return;
 
-            // Maintenance status is refreshed before the check so that the site.IsInMaintenance
-            // passed to ApplyConfirmedResultAsync reflects the current windows. If a refresh is
-            // already running, this returns at once and the previous value is used.
-            await RefreshMaintenanceStatusAsync();
+                site.IsChecking = true;
+            }
 
-            site.IsChecking = true;
+            // Maintenance status is refreshed on the UI thread before the check so that the
+            // site.IsInMaintenance passed to ApplyConfirmedResultAsync reflects the current
+            // windows. If a refresh is already running, this returns at once and the previous
+            // value is used.
+            await Dispatcher.InvokeAsync(RefreshMaintenanceStatusAsync).Task.Unwrap();
+
+            bool resultApplied = false;
 
             try
             {
@@ -757,6 +776,7 @@ namespace UptimeMonitor
                 // The maintenance flag is captured here, before the re-query further down, so
                 // alert suppression is decided from the state refreshed just before the check.
                 await ApplyConfirmedResultAsync(site, result.IsUp, result.ResponseTimeMs, result.StatusCode, site.IsInMaintenance);
+                resultApplied = true;
 
                 await Dispatcher.InvokeAsync(() =>
                 {
@@ -776,10 +796,10 @@ namespace UptimeMonitor
             }
             catch (Exception)
             {
-                // Any exception from the check is recorded as a DOWN result with 0 ms and no
-                // status code. No maintenance flag is passed, so the down alert is not suppressed
-                // on this path.
-                await ApplyConfirmedResultAsync(site, false, 0, null);
+                // An exception before the result was applied is recorded as a DOWN result with 0 ms
+                // and no status code; during maintenance its down alert is suppressed as well.
+                if (!resultApplied)
+                    await ApplyConfirmedResultAsync(site, false, 0, null, site.IsInMaintenance);
             }
             finally
             {
