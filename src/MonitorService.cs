@@ -27,7 +27,6 @@ public class MonitorService
         _httpClient = new HttpClient();
         _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("UptimeMonitor/1.0");
     }
-	// Neue Hauptfunktion:
 	// Prüft die Website, speichert SSL-Informationen
 	// und löst Discord-Alerts aus.
 	public async Task<MonitorResult> CheckSiteWithAlertsAsync(
@@ -50,7 +49,7 @@ public class MonitorService
     /// Time of the last SSL warning per URL, used to send at most one warning every 24 hours.
     /// </summary>
     private readonly Dictionary<string,DateTime>
-	_sslWarnedSince = new();
+	_lastSslWarningAt = new();
 	// Führt eine konkrete Prüfung durch:
 	// - HTTP-Status
 	// - Antwortzeit
@@ -88,9 +87,6 @@ public class MonitorService
 
 			try
 			{
-				using var request =
-					new HttpRequestMessage(HttpMethod.Get, url);
-
 				using var timeoutCts =
 					new CancellationTokenSource(
 						TimeSpan.FromSeconds(requestTimeoutSeconds));
@@ -440,12 +436,12 @@ public class MonitorService
 
 			if (result.SslWarning)
 			{
-				if (_sslWarnedSince.TryGetValue(
+				if (_lastSslWarningAt.TryGetValue(
 						url,
-						out var firstWarningAt))
+						out var lastWarningAt))
 				{
 					var elapsed =
-						DateTime.Now - firstWarningAt;
+						DateTime.Now - lastWarningAt;
 
 					// Noch keine 24 Stunden vergangen?
 					if (elapsed.TotalHours < 24)
@@ -456,7 +452,7 @@ public class MonitorService
 					}
 				}
 
-				_sslWarnedSince[url] = DateTime.Now;
+				_lastSslWarningAt[url] = DateTime.Now;
 
 				await _discordAlertService.SendSslWarningAsync(
 					websiteName,
