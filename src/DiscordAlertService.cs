@@ -88,7 +88,7 @@ public class DiscordAlertService
         }
         };
 
-        await SendTestStylePostAsync(
+        await PostWithOwnClientAsync(
             settings.DiscordWebhookUrl,
             payload);
     }
@@ -97,7 +97,7 @@ public class DiscordAlertService
     /// Posts through a fresh client that is disposed after the call; every exception, including a
     /// bad webhook URL, is swallowed.
     /// </summary>
-    private async Task SendTestStylePostAsync(
+    private async Task PostWithOwnClientAsync(
     string webhookUrl,
     object payload)
     {
