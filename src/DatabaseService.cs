@@ -174,7 +174,7 @@ VALUES
         int? statusCode)
     {
         using var connection =
-            new Microsoft.Data.Sqlite.SqliteConnection(_connectionString);
+            new SqliteConnection(_connectionString);
 
         connection.Open();
 
@@ -238,7 +238,7 @@ SELECT last_insert_rowid();";
         int? statusCode)
     {
         using var connection =
-            new Microsoft.Data.Sqlite.SqliteConnection(_connectionString);
+            new SqliteConnection(_connectionString);
 
         connection.Open();
 
@@ -282,7 +282,7 @@ WHERE
     public Incident? GetOpenIncident(string siteUrl)
     {
         using var connection =
-            new Microsoft.Data.Sqlite.SqliteConnection(_connectionString);
+            new SqliteConnection(_connectionString);
 
         connection.Open();
 
@@ -319,12 +319,12 @@ LIMIT 1;";
             Id = reader.GetInt32(0),
             SiteUrl = reader.GetString(1),
             SiteName = reader.GetString(2),
-            StartedAt = DateTime.Parse(reader.GetString(3),CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime(),
+            StartedAt = DateTime.Parse(reader.GetString(3),CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToLocalTime(),
             EndedAt = reader.IsDBNull(4)
                 ? null
                 : DateTime.Parse(
                     reader.GetString(4),
-                    CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime(),
+                    CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToLocalTime(),
             DurationSeconds = reader.IsDBNull(5)
                 ? null
                 : reader.GetInt32(5),
@@ -346,7 +346,7 @@ LIMIT 1;";
         List<Incident> incidents = new();
 
         using var connection =
-            new Microsoft.Data.Sqlite.SqliteConnection(
+            new SqliteConnection(
                 _connectionString
             );
 

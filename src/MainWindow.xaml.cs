@@ -37,7 +37,7 @@ namespace UptimeMonitor
         public Axis[] ResponseTimeXAxes { get; }
         public Axis[] ResponseTimeYAxes { get; }
 
-        public ObservableCollection<LiveChartsCore.ISeries> ResponseTimeSeries { get; } = new();
+        public ObservableCollection<ISeries> ResponseTimeSeries { get; } = new();
         public ObservableCollection<MonitoredSite> Sites { get; } = new();
         public TrayService? TrayService { get; set; }
 
@@ -49,7 +49,7 @@ namespace UptimeMonitor
         private readonly DispatcherTimer _maintenanceRefreshTimer = new();
         private readonly List<IncidentItem> _recentIncidents = new();
 
-        public ObservableCollection<LiveChartsCore.ISeries> OverallStatusSeries { get; } = new();
+        public ObservableCollection<ISeries> OverallStatusSeries { get; } = new();
         public string OverallUptimeText { get; private set; } = "–";
 
         private readonly List<TimeRangeOption> _timeRanges = new()
