@@ -66,16 +66,10 @@ namespace Microsoft.Windows.ApplicationModel.DynamicDependency.BootstrapCS { int
 {
     internal static void AccessWindowsAppSDK()
     {
-        // Must match Release.MajorMinor; the bootstrapper looks for a framework package of this
-        // major.minor.
-        global::System.UInt32 majorMinorVersion = 131077u;
-        string versionTag = "";
         PackageVersion minVersion = new(Microsoft.WindowsAppSDK.Runtime.Version.UInt64);
-        Bootstrap.InitializeOptions options = Options;
-        int hr = 0;
-        // On failure the process exits with the HRESULT as its exit code, so no window or crash
-        // log appears.
-        if (!Bootstrap.TryInitialize(majorMinorVersion, versionTag, minVersion, options, out hr))
+        // The bootstrapper looks for a framework package of Release's major.minor. On failure the
+        // process exits with the HRESULT as its exit code, so no window or crash log appears.
+        if (!Bootstrap.TryInitialize(Microsoft.WindowsAppSDK.Release.MajorMinor, Microsoft.WindowsAppSDK.Release.VersionTag, minVersion, Options, out int hr))
         {
             global::System.Environment.Exit(hr);
         }
