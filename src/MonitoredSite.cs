@@ -90,11 +90,11 @@ public class MonitoredSite
 
     public string? MaintenanceTitle { get; set; }
 
-        public bool HasScheduledMaintenance { get; set; }
+    public bool HasScheduledMaintenance { get; set; }
 
-        public string MaintenanceScheduleText { get; set; } = "–";
+    public string MaintenanceScheduleText { get; set; } = "–";
 
-        public string MaintenanceScheduleTooltip { get; set; } = "Keine aktive oder geplante Wartung.";
+    public string MaintenanceScheduleTooltip { get; set; } = "Keine aktive oder geplante Wartung.";
 
     public string StatusText
     {
